@@ -34,6 +34,15 @@ public class FixtureChangeHelper(
     });
 
     /// <summary>
+    /// Disable runs off the caller's thread, as in ReinitializeSM, which brings the state machine
+    /// back after the checks.
+    /// </summary>
+    public async Task DisableSM() => await Task.Run(() =>
+    {
+        stateMachine.Disable();
+    });
+
+    /// <summary>
     /// Drives the conveyor to the configured fixture change length and confirms it; throws if
     /// settings are missing, the move reports failure, or verification fails.
     /// </summary>

@@ -1,3 +1,4 @@
+using HUD725FlashFunc.ViewModels;
 using MahApps.Metro.Controls;
 
 namespace HUD725FlashFunc.Views;
@@ -12,5 +13,8 @@ public partial class ConveyorWindow : MetroWindow
     /// </summary>
     public ConveyorWindow()  {
         InitializeComponent();
+        var viewModel = (ConveyorWindowViewModel)DataContext;
+        Loaded += (_, _) => viewModel.OnLoadedCommand.Execute();
+        Closed += (_, _) => viewModel.OnClosedCommand.Execute();
     }
 }
