@@ -113,9 +113,7 @@ public class FixtureChangeHelper(
         var port = controller.GetInputPort(IODeviceType.Event, 0);
         var evUpperFixtureDown = ((byte)port & 0b00010000) == 0b00010000;
         var evLowerFixtureDown = ((byte)port & 0b00001000) == 0b00001000;
-        // The record's first parameter is LowerState, so the upper sensor reading lands in
-        // LowerState here and the lower reading in UpperState.
-        return new FixtureInsertedState(evUpperFixtureDown, evLowerFixtureDown);
+        return new FixtureInsertedState(LowerState: evLowerFixtureDown, UpperState: evUpperFixtureDown);
     }
 
     /// <summary>
@@ -132,7 +130,7 @@ public class FixtureChangeHelper(
         var port = controller.GetInputPort(IODeviceType.Event, 0);
         var evUpperClampOpenFb = ((byte)port & 0b01000000) == 0b01000000;
         var evLowerClampOpenFb = ((byte)port & 0b00100000) == 0b00100000;
-        return new FixtureClampState(evUpperClampOpenFb, evLowerClampOpenFb);
+        return new FixtureClampState(LowerState: evLowerClampOpenFb, UpperState: evUpperClampOpenFb);
     }
 
     public void InvokeLoadScriptFromService()
