@@ -144,8 +144,6 @@ namespace AppliedMotionManager.Conveyor.Services
 
                 var length = provider.GetLength();
                 await Task.Run(() => motorController.MoveToPosition(length));
-                while (motorController.IsMoving())
-                    await Task.Delay(50);
                 return true;
             }
             catch (Exception e)
