@@ -29,9 +29,8 @@ public static class ConveyorHelper
             if ( !conveyorService.TryGetMotorController( out var motorController ) )
                 throw new Exception( "Unable to get motor controller" );
 
-            // The result of TryGetTargetPosition is not checked, so on failure the comparison runs
-            // against whatever target it returned.
-            ConveyorService.TryGetTargetPosition( motorController, provider, out var targetPosition );
+            if ( !ConveyorService.TryGetTargetPosition( motorController, provider, out var targetPosition ) )
+                throw new Exception( "Unable to get target position" );
 
             if ( conveyorPosition.EqualsWithTolerance( targetPosition ) )
                 return;
@@ -84,15 +83,17 @@ public static class ConveyorHelper
             Resource.PleaseWait);
 
         controller.SetIndeterminate();
-        await conveyorService.AdjustConveyorLengthAsync(provider);
-            
-        if (!await conveyorService.VerifyConveyorLengthAsync(provider))
+        try
         {
-            // The progress dialog is closed before throwing so it does not stay on screen.
-            await controller.CloseAsync();
-            throw new InvalidOperationException("Conveyor adjustment failed, cannot proceed");
+            await conveyorService.AdjustConveyorLengthAsync(provider);
+
+            if (!await conveyorService.VerifyConveyorLengthAsync(provider))
+                throw new InvalidOperationException("Conveyor adjustment failed, cannot proceed");
         }
-        
-        await controller.CloseAsync();
+        finally
+        {
+            // Closing in finally removes the progress dialog on both success and error.
+            await controller.CloseAsync();
+        }
     }
 }

@@ -259,13 +259,14 @@ public class ConveyorWindowViewModel : BindableBase
         try {
             Log.Debug("Move stepSERVO to {Distance}mm", DistanceToMove);
 
+            // Set before the command is sent, so a second click is ignored and Stop is heard.
+            IsMoving = true;
             // The move command runs off the UI thread so the window stays responsive while it is
             // sent.
             await Task.Run(() => { _appliedMotionController.MoveToPosition(adaptedDistance); });
-            IsMoving = true;
 
-            // Polls every 50 ms until the servo stops; a failed status read is skipped and polled
-            // again, so the loop ends only when IsMoving returns false.
+            // Polls every 50 ms until the servo stops; a failed status read ends the wait as a
+            // failed move.
             while (true)
             {
                 try
@@ -276,7 +277,7 @@ public class ConveyorWindowViewModel : BindableBase
                         break;
                 }
                 catch (Exception) {
-                    // ignored
+                    throw;
                 }
             }
 

@@ -61,6 +61,18 @@ public class JobTests
         Assert.Equal(100, mismatch.Servo.PositionInMillimeters);
         Assert.StartsWith(Resource.FixtureTypeMismatch, mismatch.DialogMessages[0]);
         Assert.Equal(Resource.FixtureIDError, mismatch.DialogMessages[1]);
+
+        var noLength = new Station();
+        noLength.SetSensors(0x0C03, 0b0100);
+        Station.Answer(MessageDialogResult.Affirmative);
+        var stdout = Console.Out;
+        var console = new StringWriter();
+        Console.SetOut(console);
+
+        await noLength.ScriptChanger.ScriptChanger!.ConfigureTesterOnModelChanged(noLength.StateMachine, new ModelDataProvider("Enter Bypass Mode?=false"));
+
+        Console.SetOut(stdout);
+        Assert.Contains($"progress closed: {Resource.ConveyorAdjusting}", console.ToString());
     }
 
     [Fact]
