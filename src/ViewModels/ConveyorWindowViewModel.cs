@@ -269,16 +269,10 @@ public class ConveyorWindowViewModel : BindableBase
             // failed move.
             while (true)
             {
-                try
-                {
-                    if (_appliedMotionController.IsMoving())
-                        await Task.Delay(50);
-                    else
-                        break;
-                }
-                catch (Exception) {
-                    throw;
-                }
+                if (_appliedMotionController.IsMoving())
+                    await Task.Delay(50);
+                else
+                    break;
             }
 
             Log.Debug("StepSERVO moved to {Distance}mm", DistanceToMove);
