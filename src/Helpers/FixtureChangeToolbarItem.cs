@@ -53,7 +53,7 @@ public class FixtureChangeToolbarItem(FixtureChangeHelper helper, object owner)
         return state.LowerState ? Resource.FixtureInsertUpper : Resource.FixtureInsertLower;
     }
 
-    private static string BuildeClampMessage(FixtureClampState state)
+    private static string BuildClampMessage(FixtureClampState state)
     {
         return state.LowerState ? Resource.FixtureClampUpper : Resource.FixtureClampLower;
     }
@@ -113,7 +113,7 @@ public class FixtureChangeToolbarItem(FixtureChangeHelper helper, object owner)
                     await DialogCoordinator.Instance.ShowMessageAsync(
                         owner,
                         Resource.FixtureClampError,
-                        BuildeClampMessage(clampState)
+                        BuildClampMessage(clampState)
                     );
                 }
             }
