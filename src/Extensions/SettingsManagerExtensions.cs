@@ -15,7 +15,7 @@ public static class SettingsManagerExtensions
     {
         // Node keys must match the settings file; a missing node can come back null, which
         // OpenConveyorToSafeDistance checks.
-        return settingsManager.GetNode<AppConveyorSettings>("conveyorSettings");
+        return settingsManager.GetNode<AppConveyorSettings>(AppConveyorSettings.NodeName);
     }
 
     /// <summary>
@@ -24,6 +24,6 @@ public static class SettingsManagerExtensions
     public static AppFixtureSettings GetFixtureSettings(this SettingsManager settingsManager)
     {
         // Callers read properties on this result without a null check.
-        return settingsManager.GetNode<AppFixtureSettings>("fixtureSettings");
+        return settingsManager.GetNode<AppFixtureSettings>(AppFixtureSettings.NodeName);
     }
 }

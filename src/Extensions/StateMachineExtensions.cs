@@ -48,7 +48,7 @@ public static class StateMachineExtensions
     public static void SendF1Request(this IStateMachine stateMachine, ITEModelDataProvider modelProvider)
     {
         // A true bypass parameter sends the enter request, otherwise the exit request.
-        var signal = modelProvider.ReadModelParameters<bool>("Enter Bypass Mode?")
+        var signal = modelProvider.ReadModelParameters<bool>(FlashBypassHelper.ColumnName)
             ? SM_SIGNAL_F1_ENTER_REQ
             : SM_SIGNAL_F1_EXIT_REQ;
         stateMachine.SendCustomSignal((uint)signal);

@@ -5,8 +5,7 @@ namespace HUD725FlashFunc.Helpers;
 public static class FlashBypassHelper
 {
     /// <summary>
-    /// Model parameter column read to decide bypass; the same string is hard-coded in
-    /// SendF1Request.
+    /// Model parameter column read to decide bypass; SendF1Request reads it too.
     /// </summary>
     public static string ColumnName = "Enter Bypass Mode?";
 

@@ -62,7 +62,7 @@ public class FlashFuncTestSequenceHandler
         {
             // Signal 19 asks the operator about bypass mode; any signal other than 19 or 22 is
             // ignored.
-            case 19:
+            case StateMachineExtensions.SM_SIGNAL_ASK_FOR_F1_MODE:
             {
                 // Ask if user wants to turn on bypass mode
                 var settings = new MetroDialogSettings()
@@ -92,7 +92,7 @@ public class FlashFuncTestSequenceHandler
 
                 break;
             }
-            case 22:
+            case StateMachineExtensions.SM_SIGNAL_F1_MODE_HAS_EXITED:
                 Log.Debug( "F1 mode has exited" );
                 break;
         }
