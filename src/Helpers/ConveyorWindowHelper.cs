@@ -52,9 +52,9 @@ public class ConveyorWindowHelper
     {
         try
         {
-            // The result is not used; the call matters only because it throws when the motor is
-            // missing or disconnected, which stops the window from opening.
-            var available = await IsConveyorMotorAvailable( Context );
+            // The call matters only because it throws when the motor is missing or disconnected,
+            // which stops the window from opening.
+            await IsConveyorMotorAvailable( Context );
             await ShowAsync( manager, Context );
         }
         catch ( Exception e )

@@ -26,15 +26,13 @@ public class FixtureChangeToolbarItem(FixtureChangeHelper helper, object owner)
             Kind = PackIconCodiconsKind.Move
         };
 
-        var toolbarModel = new ToolbarItemModel(
+        return new ToolbarItemModel(
             icon,
             Resource.FixtureChange,
             new DelegateCommand(PrepareAndOpenFixtureDialog),
             "",
             "changeFixture"
         );
-
-        return toolbarModel;
     }
 
     private async Task<MessageDialogResult> ShowChangeFixtureDialog()
