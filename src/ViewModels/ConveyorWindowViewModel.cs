@@ -267,13 +267,8 @@ public class ConveyorWindowViewModel : BindableBase
 
             // Polls every 50 ms until the servo stops; a failed status read ends the wait as a
             // failed move.
-            while (true)
-            {
-                if (_appliedMotionController.IsMoving())
-                    await Task.Delay(50);
-                else
-                    break;
-            }
+            while (_appliedMotionController.IsMoving())
+                await Task.Delay(50);
 
             Log.Debug("StepSERVO moved to {Distance}mm", DistanceToMove);
         }
